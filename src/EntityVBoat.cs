@@ -370,9 +370,9 @@ public class EntityVBoat : EntityDriveable
         // gives 15.
         wheelDir = State.Rudder * vehicle.SteerAngleMax;
 
-        // A motorboat reports its propeller spool; other kinds report the throttle clamped to
+        // An airboat reports its propeller spool; other kinds report the throttle clamped to
         // -1..1.
-        vehicle.CurrentMotorTorquePercent = Spec.Kind == BoatKind.MotorBoat ? State.Spool : Mathf.Clamp(input.Throttle, -1f, 1f);
+        vehicle.CurrentMotorTorquePercent = Spec.Kind == BoatKind.Airboat ? State.Spool : Mathf.Clamp(input.Throttle, -1f, 1f);
     }
 
     /// <summary>
@@ -553,7 +553,7 @@ public class EntityVBoat : EntityDriveable
             + ", speed " + new Vector3(v.x, 0, v.z).magnitude.ToString("0.0") + " m/s"
             + ", heave " + v.y.ToString("0.00")
             + ", helm " + Rudder.ToString("0.00")
-            + (Spec.Kind == BoatKind.MotorBoat ? ", prop " + Spool.ToString("0.00") : "")
+            + (Spec.Kind == BoatKind.Airboat ? ", prop " + Spool.ToString("0.00") : "")
             + ", up " + (vehicleRB ? (vehicleRB.rotation * Vector3.up).y.ToString("0.00") : "-")
             + (hasDriver ? ", manned" : ", empty")
             + (RBActive ? "" : ", asleep")
@@ -886,6 +886,12 @@ public class EntityVBoat : EntityDriveable
             default:
                 return null;
         }
+    }
+
+    /// <summary>Whether a command name is the given command id, compared as written.</summary>
+    static bool CommandIs(ReadOnlySpan<char> _name, string _id)
+    {
+        return _name.SequenceEqual(_id.AsSpan());
     }
 
     /// <summary>Adds the Sit command, which runs only when the sights are on a free seat.</summary>

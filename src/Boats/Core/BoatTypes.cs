@@ -4,11 +4,6 @@
  */
 namespace Boats.Core
 {
-  public enum BoatKind
-  {
-    Airboat,
-    Rowboat
-  }
   public enum SpotKind
   {
     Drive,
