@@ -123,7 +123,7 @@ public class World
         Players.Remove(_entity.entityId);
     }
 
-    // the game's loop for _seconds: each fixed step moves the vehicles, then a frame updates every entity.
+    // the game's loop for _seconds: each fixed step moves the awake vehicles, then a frame updates every entity.
     public void Run(float _seconds)
     {
         for (float t = 0f; t < _seconds - 1e-4f; t += Time.fixedDeltaTime)
@@ -133,7 +133,7 @@ public class World
             Time.deltaTime = Time.fixedDeltaTime;
             foreach (Entity _e in Entities.list.ToArray())
             {
-                if (_e is EntityVehicle _v)
+                if (_e is EntityVehicle _v && _v.RBActive)
                 {
                     _v.vehicleRB.ClearForces();
                     _v.PhysicsInputMove();
