@@ -81,17 +81,12 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
     }
 
     public enum Space
     {
-        World,
         Self
     }
 
@@ -161,17 +156,10 @@ namespace UnityEngine
             return Quaternion.Inverse(rotation) * _direction;
         }
 
+        // turns it about its own axes, the one way the mod asks for (Space.Self).
         public void Rotate(float _x, float _y, float _z, Space _space)
         {
-            Quaternion _turn = Quaternion.Euler(_x, _y, _z);
-            if (_space == Space.Self)
-            {
-                localRotation = localRotation * _turn;
-            }
-            else
-            {
-                rotation = _turn * rotation;
-            }
+            localRotation = localRotation * Quaternion.Euler(_x, _y, _z);
         }
     }
 

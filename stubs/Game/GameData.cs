@@ -35,7 +35,6 @@ public class Mod
 {
     public string Name;
     public string Version;
-    public string Path;
 
     // reads the mod folder's ModInfo.xml and Config/ files.
     public static Mod Load(string _folder)
@@ -44,8 +43,7 @@ public class Mod
         var _mod = new Mod
         {
             Name = (string)_info.Element("Name")?.Attribute("value"),
-            Version = (string)_info.Element("Version")?.Attribute("value"),
-            Path = _folder
+            Version = (string)_info.Element("Version")?.Attribute("value")
         };
         string _config = System.IO.Path.Combine(_folder, "Config");
         Localization.Load(System.IO.Path.Combine(_config, "Localization.txt"));
@@ -182,7 +180,6 @@ public class EntityClass
 {
     private static readonly Dictionary<int, EntityClass> list = new Dictionary<int, EntityClass>();
 
-    public string entityClassName;
     public DynamicProperties Properties;
     private string typeName;
     private Type type;
@@ -206,7 +203,6 @@ public class EntityClass
         _properties.Values.TryGetValue("Tags", out string _tags);
         list[FromString(_name)] = new EntityClass
         {
-            entityClassName = _name,
             Properties = _properties,
             typeName = _type,
             Tags = string.IsNullOrEmpty(_tags) ? new string[0] : _tags.Split(',')
@@ -224,8 +220,6 @@ public class ItemClass
 {
     private static readonly Dictionary<string, ItemClass> list = new Dictionary<string, ItemClass>();
 
-    public string Name;
-    public DynamicProperties Properties;
     public readonly List<ItemActionSpawnVehicle> Actions = new List<ItemActionSpawnVehicle>();
 
     public static ItemClass GetItemClass(string _name)
@@ -235,7 +229,7 @@ public class ItemClass
 
     internal static void Add(string _name, DynamicProperties _properties)
     {
-        var _item = new ItemClass { Name = _name, Properties = _properties };
+        var _item = new ItemClass();
         for (int i = 0; _properties.Classes.TryGetValue("Action" + i, out DynamicProperties _a); i++)
         {
             if (_a.Values.TryGetValue("Class", out string _kind) && _kind == "SpawnVehicle")
