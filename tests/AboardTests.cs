@@ -150,6 +150,7 @@ public class AboardTests
         radial.SetCurrentEntityData(boat, Host.Player);
         Assert.False(radial.IsOpen);
         Assert.False(Host.Player.PlayerUI.windowManager.IsWindowOpen("vehicleStorage"));
+        Assert.True(radial.menuItemState[radial.selectedIndex]);
         AtLocker(boat);
         radial.SetCurrentEntityData(boat, Host.Player);
         Assert.True(Host.Player.PlayerUI.windowManager.IsWindowOpen("vehicleStorage"));

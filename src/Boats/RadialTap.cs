@@ -64,13 +64,13 @@ namespace Boats
                         }
                     }
                 }
-                // With no match, the first slot whose state is false is used; pick stays -1 when
+                // With no match, the first slot whose state is true is used; pick stays -1 when
                 // there is none.
                 if (pick < 0)
                 {
                     for (int m = 0; m < __instance.menuItemState.Length; m++)
                     {
-                        if (!__instance.menuItemState[m]) { pick = m; break; }
+                        if (__instance.menuItemState[m]) { pick = m; break; }
                     }
                 }
                 __instance.selectedIndex = pick;
