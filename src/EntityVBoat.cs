@@ -355,7 +355,7 @@ public class EntityVBoat : EntityDriveable
 
         // the bow alone is lifted to lay the planing bottom flat
         if (push.BowLift > 0f)
-            rb.AddForceAtPosition(new Vector3(0, rb.mass * 9.81f * push.BowLift, 0), pos + rot * bow, ForceMode.Force);
+            rb.AddForceAtPosition(new Vector3(0, rb.mass * Buoyancy.G * push.BowLift, 0), pos + rot * bow, ForceMode.Force);
 
         // a rowed boat spends the rower's stamina while it is being pulled
         if (Spec.Kind == BoatKind.Rowboat)

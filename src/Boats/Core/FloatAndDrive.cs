@@ -350,12 +350,11 @@ namespace Boats.Core
         /// <summary>Moves the air cushion towards up (1) or down (0); always 0 on a hull without a skirt.</summary>
         public static float Cushion(BoatSpec s, float cushion, bool on, float dt)
         {
-            const float Floor = 0f;
             // A hull without a skirt always reports 0, whatever the cushion held before.
-            if (s.Skirt <= 0f) return Floor;
+            if (s.Skirt <= 0f) return 0f;
             // Full travel takes CushionUp seconds rising and CushionDown settling: with CushionUp
             // 1.2 and dt 0.02, each tick adds about 0.0167.
-            return Approach(cushion, on ? Floor + 1f : Floor, dt / (on ? s.CushionUp : s.CushionDown));
+            return Approach(cushion, on ? 1f : 0f, dt / (on ? s.CushionUp : s.CushionDown));
         }
 
         /// <summary>The Airboat's propeller thrust for this tick, stepping its spool towards the throttle and then spending it.</summary>
