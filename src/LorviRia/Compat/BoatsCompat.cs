@@ -138,7 +138,7 @@ namespace LorviRia.Compat
                 var _b = Expression.Parameter(typeof(EntityBuffs), "buffs");
                 var _n = Expression.Parameter(typeof(string), "name");
                 var _args = new Expression[] { _n }.Concat(_entry.ps.Skip(1).Select(
-                    p => (Expression)Expression.Constant(p.DefaultValue == DBNull.Value ? null : p.DefaultValue, p.ParameterType)));
+                    p => Expression.Constant(p.DefaultValue == DBNull.Value ? null : p.DefaultValue, p.ParameterType)));
                 // compiled as buffs.AddBuff(name, defaults...), with the target instance passed as
                 // the first delegate argument.
                 return Expression.Lambda<Func<EntityBuffs, string, EntityBuffs.BuffStatus>>(
