@@ -709,9 +709,8 @@ public class EntityVBoat : EntityDriveable
             {
                 // The copy is made once from the first mask that needs it; later boats reuse it
                 // whatever their own material was.
-                Material m = new Material(waterMask.sharedMaterial);
-                m.name = "BoatsWaterMaskAtWaterQueue";
-                maskShared = m;
+                maskShared = new Material(waterMask.sharedMaterial);
+                maskShared.name = "BoatsWaterMaskAtWaterQueue";
             }
             maskShared.renderQueue = queue - 1;
             waterMask.sharedMaterial = maskShared;
@@ -791,8 +790,7 @@ public class EntityVBoat : EntityDriveable
         // first, its direction is only rotated.
         Transform t = ModelTransform != null ? ModelTransform : transform;
         Ray look = _p.GetLookRay();
-        Vector3 hip = look.origin - Origin.position;
-        Vector3 o = t.InverseTransformPoint(hip);
+        Vector3 o = t.InverseTransformPoint(look.origin - Origin.position);
         Vector3 d = t.InverseTransformDirection(look.direction);
         // Spots.Pick gets the ray, how far along it the sights meet a surface and the reach, and
         // returns a spot index or a negative number for none.
@@ -1010,9 +1008,9 @@ public class EntityVBoat : EntityDriveable
         if (s == null)
         {
             // the MobileWorkstations text, when it has one
-            string shore = StationText();
-            if (shore != null)
-                return shore;
+            string station = StationText();
+            if (station != null)
+                return station;
             // The missing-stations line is added only when no hook was found but the vehicle's
             // spots name stations.
             text = string.Format(Localization.Get("boatsTapNone"), b, name);
